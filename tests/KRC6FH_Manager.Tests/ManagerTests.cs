@@ -1,12 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Drawing;
 using System.IO;
 using System.IO.Ports;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
-using System.Threading;
 using System.Windows.Forms;
 using buttonImage;
 using Xunit;
@@ -30,9 +30,9 @@ namespace KRC6FH_Manager.Tests
 
         public ManagerTests()
         {
-            startReceiver(receiverPort);
             form = new ManagerForm();
             form.Show();
+            startReceiver(receiverPort);
         }
 
         public void Dispose()
@@ -57,7 +57,7 @@ namespace KRC6FH_Manager.Tests
             receivers.Add(port, receiver);
             for (int wait = 0; !File.Exists(port) && wait < 100; wait++)
             {
-                Thread.Sleep(100);
+                System.Threading.Thread.Sleep(100);
             }
             return receiver;
         }
@@ -77,7 +77,7 @@ namespace KRC6FH_Manager.Tests
         private static List<string> messages(Action action)
         {
             List<string> shown = new List<string>();
-            using (System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 50 })
+            using (Timer timer = new Timer { Interval = 50 })
             {
                 timer.Tick += (sender, e) =>
                 {
@@ -104,22 +104,15 @@ namespace KRC6FH_Manager.Tests
             });
         }
 
-        private static void click(buttonImageViewClass target, buttonImageViewClass.ButtonData key)
-        {
-            click(target, keyCenters[key]);
-        }
+        // The middle of Up, of Square and of the power key on the picture.
+        private static readonly Point up = new Point(90, 116);
+        private static readonly Point square = new Point(258, 150);
+        private static readonly Point power = new Point(174, 234);
 
-        private static void click(buttonImageViewClass target, System.Drawing.Point point)
+        private static void click(buttonImageViewClass target, Point point)
         {
             typeof(buttonImageViewClass).GetMethod("OnMouseClick", instance).Invoke(target, new object[] { new MouseEventArgs(MouseButtons.Left, 1, point.X, point.Y, 0) });
         }
-
-        private static readonly Dictionary<buttonImageViewClass.ButtonData, System.Drawing.Point> keyCenters = new Dictionary<buttonImageViewClass.ButtonData, System.Drawing.Point>
-        {
-            { buttonImageViewClass.ButtonData.Up, new System.Drawing.Point(90, 116) },
-            { buttonImageViewClass.ButtonData.Square, new System.Drawing.Point(258, 150) },
-            { buttonImageViewClass.ButtonData.ButtonPower, new System.Drawing.Point(174, 234) }
-        };
 
         [Fact]
         public void StartShowsTitleDisconnectedListAndSp1()
@@ -144,7 +137,7 @@ namespace KRC6FH_Manager.Tests
         public void ReadShowsTheReceiversValues()
         {
             choosePort(receiverPort);
-            click(view, buttonImageViewClass.ButtonData.Up);
+            click(view, up);
             Assert.Equal(new[] { "SUCCESS: Data Read success" }, messages(field<Button>("readButton").PerformClick));
             Assert.Equal("4660 (1234)", sp1Text);
             Assert.Equal(0x1234, view.getButtonData());
@@ -157,7 +150,7 @@ namespace KRC6FH_Manager.Tests
             field<RadioButton>("sp2RadioButton").Checked = true;
             Assert.Equal(0x0741, view.getButtonData());
             Assert.False(view.powerButtonFlag);
-            click(view, buttonImageViewClass.ButtonData.Up);
+            click(view, up);
             Assert.Equal("1856 (0740)", sp2Text);
             Assert.Equal("4660 (1234)", sp1Text);
         }
@@ -166,9 +159,9 @@ namespace KRC6FH_Manager.Tests
         public void ClickingAKeyAddsItAndClickingAgainDropsIt()
         {
             choosePort(receiverPort);
-            click(view, buttonImageViewClass.ButtonData.Square);
+            click(view, square);
             Assert.Equal("4916 (1334)", sp1Text);
-            click(view, buttonImageViewClass.ButtonData.Square);
+            click(view, square);
             Assert.Equal("4660 (1234)", sp1Text);
         }
 
@@ -176,9 +169,9 @@ namespace KRC6FH_Manager.Tests
         public void WriteSendsBothValuesAndVerifies()
         {
             choosePort(receiverPort);
-            click(view, buttonImageViewClass.ButtonData.Up);
+            click(view, up);
             field<RadioButton>("sp2RadioButton").Checked = true;
-            click(view, buttonImageViewClass.ButtonData.Square);
+            click(view, square);
             Assert.Equal(new[] { "SUCCESS: Data Write success" }, messages(field<Button>("writeButton").PerformClick));
 
             // READ shows what the receiver holds now.
@@ -243,8 +236,8 @@ namespace KRC6FH_Manager.Tests
             Assert.True(target.powerButtonFlag);
             Assert.Equal(0x1234, target.getButtonData());
 
-            click(target, buttonImageViewClass.ButtonData.ButtonPower);
-            click(target, new System.Drawing.Point(200, 80));
+            click(target, power);
+            click(target, new Point(200, 80));
             Assert.True(target.powerButtonFlag);
             Assert.Equal(0x1234, target.getButtonData());
             Assert.Equal(0, clicks);
