@@ -112,11 +112,11 @@ namespace KRC5FHManager
         /// </summary>
         private byte SumCalc(string strBuff)
         {
-            byte[] numArray = Encoding.ASCII.GetBytes(strBuff);
-            byte num = 0;
-            for (int index = 0; index < numArray.Length; ++index)
-                num += numArray[index];
-            return num;
+            byte[] bytes = Encoding.ASCII.GetBytes(strBuff);
+            byte sum = 0;
+            for (int index = 0; index < bytes.Length; ++index)
+                sum += bytes[index];
+            return sum;
         }
 
         private (bool, string) IcsProtocolRead(string buf)
