@@ -133,15 +133,15 @@ namespace KRC5FHManager
                 KRC6_serialPort.DiscardOutBuffer();
                 // The frame is STX, the command, a comma, the checksum in hex, a comma, ETX and
                 // CR, and WriteLine then adds the port's NewLine.
-                string str = "\x0002" + buf + ",";
-                byte num = SumCalc(str);
-                str = str + (num.ToString("X")) + ",\x0003\r";
-                KRC6_serialPort.WriteLine(str);
+                string frame = "\x0002" + buf + ",";
+                byte sum = SumCalc(frame);
+                frame = frame + sum.ToString("X") + ",\x0003\r";
+                KRC6_serialPort.WriteLine(frame);
                 // The first line received is thrown away and only the second line is used as the
                 // reply.
-                string str2 = KRC6_serialPort.ReadLine();
-                str2 = KRC6_serialPort.ReadLine();
-                return (true, str2);
+                KRC6_serialPort.ReadLine();
+                string reply = KRC6_serialPort.ReadLine();
+                return (true, reply);
             }
             catch
             {
@@ -166,10 +166,10 @@ namespace KRC5FHManager
             {
                 KRC6_serialPort.DiscardInBuffer();
                 KRC6_serialPort.DiscardOutBuffer();
-                string str = "\x0002" + buf + ",";
-                SumCalc(str);
-                str += "  ,\x0003\r";
-                KRC6_serialPort.WriteLine(str);
+                string frame = "\x0002" + buf + ",";
+                SumCalc(frame);
+                frame += "  ,\x0003\r";
+                KRC6_serialPort.WriteLine(frame);
                 // The first reply line is only logged; the second line decides the result.
                 Console.WriteLine(KRC6_serialPort.ReadLine());
                 string res = KRC6_serialPort.ReadLine();
